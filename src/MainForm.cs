@@ -217,7 +217,8 @@ namespace BRIVIREX
         // ====================== 主界面 ======================
         void BuildMainPanel()
         {
-            _pnlMain = new Panel { Dock = DockStyle.Fill };
+            // Sized now so that the toolbar's right-anchored user label keeps its place when docked.
+            _pnlMain = new Panel { Dock = DockStyle.Fill, Size = ClientSize };
 
             // 顶部工具栏
             Panel bar = new Panel { Dock = DockStyle.Top, Height = 46, BackColor = Color.FromArgb(248, 249, 250) };
