@@ -499,6 +499,7 @@ namespace BRIVIREX
                     _pnlMain.Visible = true;
                     _lblLoginTip.Text = "";
                     _btnLogin.Enabled = true;
+                    _txtSetServer.Text = server;
                     _lblUser.Text = _user.Username + " · " + (_user.Level > 0 ? "VIP" : "普通");
                     AppendLog("登录成功：" + _user.Username);
                 });
@@ -627,11 +628,12 @@ namespace BRIVIREX
             if (_nodes.Count == 0) return;
             _btnPing.Enabled = false;
             AppendLog("开始测速…");
+            List<ProxyNode> nodes = new List<ProxyNode>(_nodes);
             new Thread(delegate()
             {
-                for (int i = 0; i < _nodes.Count; i++)
+                for (int i = 0; i < nodes.Count; i++)
                 {
-                    ProxyNode n = _nodes[i];
+                    ProxyNode n = nodes[i];
                     string err;
                     // Pings run one after another on one thread, so a full test can take up to 4 s
                     // per node. Rows are updated by index, so a node refresh during the test can
@@ -811,7 +813,7 @@ namespace BRIVIREX
                     // counter.
                     if (_healthFail < 2) return;
 
-                    ProxyNode next = PickFailoverNode(cur);
+                    ProxyNode next = (ProxyNode)Invoke(new Func<ProxyNode>(delegate { return PickFailoverNode(cur); }));
                     if (next == null)
                     {
                         AppendLog("没有可用的备用节点，保持当前连接");
@@ -823,9 +825,10 @@ namespace BRIVIREX
                     // The old listener has to be freed before the same port can be bound again.
                     try { _proxy.Stop(); }
                     catch (Exception) { }
-                    // verifyFirst is true, so a dead fallback node logs an error and leaves the
-                    // proxy stopped; _connecting is not cleared in that case.
+                    // verifyFirst is true, so a dead fallback node logs an error; the connection is
+                    // then closed as by Disconnect, which also restores the system proxy.
                     StartProxy(next, port, true);
+                    if (!_proxy.Running) Ui(delegate { Disconnect(); });
                     _healthFail = 0;
                 }
                 finally

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
 using Xunit;
 
 namespace BRIVIREX.Tests
@@ -8,6 +10,8 @@ namespace BRIVIREX.Tests
     public class AppConfigTests
     {
         static readonly string ConfigPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BRIVIREX", "config.json");
+        readonly Hosts _hosts;
+        public AppConfigTests(Hosts hosts) { _hosts = hosts; }
 
         [Fact]
         public void SettingsComeBackAndTokenIsOnlyStoredEncrypted()
@@ -40,6 +44,22 @@ namespace BRIVIREX.Tests
             back.Token = "";
             back.Save();
             Assert.DoesNotContain("DPAPI:", File.ReadAllText(ConfigPath));
+        }
+
+        [Fact]
+        public void SettingsServerBoxFollowsLoginToAnotherServer()
+        {
+            AppConfig c = AppConfig.Load();
+            c.ServerUrl = "http://127.0.0.1:9/api";
+            c.Token = "";
+            c.Save();
+            // 窗口句柄建在本线程：登录后后台线程的界面回调只排队，不弹更新提示
+            MainForm form = new MainForm();
+            Assert.NotEqual(IntPtr.Zero, form.Handle);
+            typeof(MainForm).GetMethod("DoLogin", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { _hosts.ServerUrl, "demo", "demo123" });
+            TextBox box = (TextBox)typeof(MainForm).GetField("_txtSetServer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            // 保存设置写回的是这个框里的服务器
+            Assert.Equal(_hosts.ServerUrl, box.Text);
         }
 
         [Fact]
