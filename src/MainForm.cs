@@ -62,7 +62,7 @@ namespace BRIVIREX
             // background.
             _api.Token = _cfg.Token;
 
-            Text = "BRIVIREX 代理 - Windows 客户端 v1.0.2";
+            Text = "BRIVIREX 代理 - Windows 客户端 v" + AppConst.VersionName;
             StartPosition = FormStartPosition.CenterScreen;
             Size = new Size(940, 620);
             MinimumSize = new Size(780, 520);
@@ -368,7 +368,7 @@ namespace BRIVIREX
 
         void OnShown(object sender, EventArgs e)
         {
-            AppendLog("客户端启动，版本 v1.0.2");
+            AppendLog("客户端启动，版本 v" + AppConst.VersionName);
             // Self-test writes the UI state and exits before any network or proxy work happens.
             if (SelfTest)
             {
@@ -420,7 +420,7 @@ namespace BRIVIREX
         {
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("READY");
-            sb.AppendLine("Version=1.0.2");
+            sb.AppendLine("Version=" + AppConst.VersionName);
             sb.AppendLine("Title=" + Text);
             sb.AppendLine("Width=" + Width + " Height=" + Height);
             sb.AppendLine("LoginVisible=" + _pnlLogin.Visible);
@@ -525,7 +525,7 @@ namespace BRIVIREX
             {
                 // A single bootstrap call returns both user and node data, which restores the
                 // session without a password.
-                object data = _api.Bootstrap(3);
+                object data = _api.Bootstrap(AppConst.VersionCode);
                 object u = Json.AsDict(data) != null && Json.AsDict(data).ContainsKey("user") ? Json.AsDict(data)["user"] : null;
                 _user = UserInfo.FromJson(u);
                 List<ProxyNode> list = new List<ProxyNode>();
@@ -905,15 +905,14 @@ namespace BRIVIREX
             {
                 try
                 {
-                    object data = _api.VersionCheck(3);
+                    object data = _api.VersionCheck(AppConst.VersionCode);
                     object latest = Json.AsDict(data) != null && Json.AsDict(data).ContainsKey("latest") ? Json.AsDict(data)["latest"] : null;
                     if (latest == null) return;
                     string name = Json.Str(latest, "version_name", "");
                     int code = Json.Int32(latest, "version_code", 0);
-                    // This build's version code is 3; the server reports a newer build when
-                    // version_code is greater.
-                    const int current = 3;
-                    if (code > current)
+                    // The server reports a newer build when version_code is greater than this
+                    // build's.
+                    if (code > AppConst.VersionCode)
                     {
                         string url = Json.Str(latest, "apk_url", "");
                         AppendLog("发现新版本 " + name + "，下载地址：" + url);

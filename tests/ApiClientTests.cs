@@ -37,7 +37,7 @@ namespace BRIVIREX.Tests
         {
             ApiClient api = LoggedIn();
 
-            object boot = api.Bootstrap(3);
+            object boot = api.Bootstrap(AppConst.VersionCode);
             Assert.Equal("demo", UserInfo.FromJson(Json.AsDict(boot)["user"]).Username);
             ProxyNode vmess = ProxyNode.FromJson(Json.List(api.Nodes(), "nodes")[3]);
             Assert.Equal("VMess", vmess.ProtocolLabel);
@@ -48,7 +48,7 @@ namespace BRIVIREX.Tests
             Assert.Equal(2, news.Count);
             Assert.True(Announcement.FromJson(news[0]).Pinned);
 
-            object latest = Json.AsDict(api.VersionCheck(3))["latest"];
+            object latest = Json.AsDict(api.VersionCheck(AppConst.VersionCode))["latest"];
             Assert.True(Json.Int32(latest, "version_code", 0) > AppConst.VersionCode);
 
             long before = Convert.ToInt64(Json.AsDict(api.Heartbeat(0, 0))["traffic_up"]);
@@ -61,7 +61,7 @@ namespace BRIVIREX.Tests
         {
             ApiClient api = new ApiClient(_hosts.ServerUrl);
             api.Token = "not-a-token";
-            Exception ex = Assert.ThrowsAny<Exception>(() => api.Bootstrap(3));
+            Exception ex = Assert.ThrowsAny<Exception>(() => api.Bootstrap(AppConst.VersionCode));
             Assert.Contains("令牌无效", ex.Message);
 
             ApiClient dead = new ApiClient("http://127.0.0.1:" + Hosts.FreePort() + "/api");
