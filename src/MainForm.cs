@@ -19,7 +19,7 @@ namespace BRIVIREX
         AppConfig _cfg;
         ApiClient _api;
         UserInfo _user;
-        bool _connecting;
+        bool _connected;
         bool _sysProxyOn;
         long _lastReportedUp;
         long _lastReportedDown;
@@ -666,7 +666,7 @@ namespace BRIVIREX
             }
             // A running connection blocks a new one; the user has to disconnect before switching
             // nodes by hand.
-            if (_connecting) return;
+            if (_connected) return;
             int port = (int)_numPort.Value;
             if (PortInUse(port))
             {
@@ -705,9 +705,9 @@ namespace BRIVIREX
             try
             {
                 _proxy.Start(port, n);
-                // _connecting is set only after Start succeeds; from then on ConnectSelected
+                // _connected is set only after Start succeeds; from then on ConnectSelected
                 // ignores clicks until Disconnect.
-                _connecting = true;
+                _connected = true;
                 _healthFail = 0;
                 _lastReportedUp = 0;
                 _lastReportedDown = 0;
@@ -740,7 +740,7 @@ namespace BRIVIREX
             try
             {
                 _proxy.Stop();
-                _connecting = false;
+                _connected = false;
                 _healthFail = 0;
                 if (_sysProxyOn)
                 {
@@ -784,7 +784,7 @@ namespace BRIVIREX
         // ====================== 节点健康检查 / 自动切换 ======================
         void HealthTick()
         {
-            if (!_connecting || !_cfg.Failover) return;
+            if (!_connected || !_cfg.Failover) return;
             if (_healthBusy) return;
             // Checks at most once a minute, and only while connected with failover enabled.
             if ((DateTime.Now - _lastHealth).TotalSeconds < 60.0) return;
@@ -962,7 +962,7 @@ namespace BRIVIREX
             // The system proxy is restored only when this session set it, so a proxy the user
             // configured elsewhere is left alone.
             try { if (_sysProxyOn) { SystemProxy.Disable(); _sysProxyOn = false; } } catch (Exception) { }
-            _connecting = false;
+            _connected = false;
             _cfg.Token = "";
             _cfg.Save();
             _api.Token = "";
