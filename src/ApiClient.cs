@@ -24,11 +24,11 @@ namespace BRIVIREX
 
         public object Login(String user, String pass, String deviceId)
         {
-            Dictionary<string, object> a = new Dictionary<string, object>();
-            a["username"] = user;
-            a["password"] = pass;
-            a["device_id"] = deviceId;
-            return Call("login", a);
+            Dictionary<string, object> args = new Dictionary<string, object>();
+            args["username"] = user;
+            args["password"] = pass;
+            args["device_id"] = deviceId;
+            return Call("login", args);
         }
 
         public object Nodes()
@@ -38,31 +38,31 @@ namespace BRIVIREX
 
         public object Bootstrap(int versionCode)
         {
-            Dictionary<string, object> a = new Dictionary<string, object>();
-            a["version_code"] = versionCode;
-            return Call("bootstrap", a);
+            Dictionary<string, object> args = new Dictionary<string, object>();
+            args["version_code"] = versionCode;
+            return Call("bootstrap", args);
         }
 
         public object Announcements(int count)
         {
-            Dictionary<string, object> a = new Dictionary<string, object>();
-            a["count"] = count;
-            return Call("announcements", a);
+            Dictionary<string, object> args = new Dictionary<string, object>();
+            args["count"] = count;
+            return Call("announcements", args);
         }
 
         public object VersionCheck(int versionCode)
         {
-            Dictionary<string, object> a = new Dictionary<string, object>();
-            a["version_code"] = versionCode;
-            return Call("version", a);
+            Dictionary<string, object> args = new Dictionary<string, object>();
+            args["version_code"] = versionCode;
+            return Call("version", args);
         }
 
         public object Heartbeat(long up, long down)
         {
-            Dictionary<string, object> a = new Dictionary<string, object>();
-            a["up"] = up;
-            a["down"] = down;
-            return Call("heartbeat", a);
+            Dictionary<string, object> args = new Dictionary<string, object>();
+            args["up"] = up;
+            args["down"] = down;
+            return Call("heartbeat", args);
         }
 
         object Call(string name, Dictionary<string, object> args)

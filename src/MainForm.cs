@@ -482,15 +482,15 @@ namespace BRIVIREX
                 // The token is cleared before the login call so the previous session's token is
                 // not sent with the new credentials.
                 _api.Token = "";
-                object t = _api.Login(user, pass, _cfg.DeviceId);
-                _api.Token = Json.Str(t, "token", "");
+                object data = _api.Login(user, pass, _cfg.DeviceId);
+                _api.Token = Json.Str(data, "token", "");
                 _cfg.ServerUrl = server;
                 _cfg.Username = user;
                 _cfg.Token = _api.Token;
-                _cfg.TokenExpire = Json.Str(t, "expires_at", "");
+                _cfg.TokenExpire = Json.Str(data, "expires_at", "");
                 _cfg.Save();
                 // The user object may be missing; UserInfo.FromJson then receives null.
-                object u = Json.AsDict(t) != null && Json.AsDict(t).ContainsKey("user") ? Json.AsDict(t)["user"] : null;
+                object u = Json.AsDict(data) != null && Json.AsDict(data).ContainsKey("user") ? Json.AsDict(data)["user"] : null;
                 _user = UserInfo.FromJson(u);
 
                 Ui(delegate
@@ -763,11 +763,11 @@ namespace BRIVIREX
         /// </summary>
         static bool PortInUse(int port)
         {
-            TcpListener a = null;
+            TcpListener listener = null;
             try
             {
-                a = new TcpListener(IPAddress.Loopback, port);
-                a.Start();
+                listener = new TcpListener(IPAddress.Loopback, port);
+                listener.Start();
                 return false;
             }
             catch (SocketException)
@@ -776,7 +776,7 @@ namespace BRIVIREX
             }
             finally
             {
-                try { if (a != null) a.Stop(); }
+                try { if (listener != null) listener.Stop(); }
                 catch (Exception) { }
             }
         }
@@ -1071,8 +1071,8 @@ namespace BRIVIREX
                     _api = new ApiClient(_cfg.ServerUrl);
                     _api.SignSecret = "";
                     _api.Token = "";
-                    object o = _api.Login(user, pass, _cfg.DeviceId);
-                    string tok = Json.Str(o, "token", "");
+                    object data = _api.Login(user, pass, _cfg.DeviceId);
+                    string tok = Json.Str(data, "token", "");
                     sb.AppendLine("LOGIN=OK");
                     sb.AppendLine("TokenLen=" + tok.Length);
                     // 保存令牌后检查配置文件中的存储形式
@@ -1095,12 +1095,12 @@ namespace BRIVIREX
                         sb.AppendLine("TokenPlaintextLeaked=" + leak);
                     }
                     catch (Exception ex) { sb.AppendLine("TokenEncryptCheck=ERR " + ex.Message); }
-                    object nodedata = _api.Nodes();
-                    List<object> arrn = Json.List(nodedata, "nodes");
-                    sb.AppendLine("NODES=" + arrn.Count);
-                    if (arrn.Count > 0)
+                    object nodeData = _api.Nodes();
+                    List<object> nodeList = Json.List(nodeData, "nodes");
+                    sb.AppendLine("NODES=" + nodeList.Count);
+                    if (nodeList.Count > 0)
                     {
-                        ProxyNode first = ProxyNode.FromJson(arrn[0]);
+                        ProxyNode first = ProxyNode.FromJson(nodeList[0]);
                         sb.AppendLine("Node0=" + first.Name + " " + first.Host + ":" + first.Port + " proto=" + first.ProtocolLabel + " supported=" + first.Supported);
                         string err;
                         int ms = Socks5Upstream.Ping(first, 6000, out err);
